@@ -1,0 +1,12 @@
+namespace Jalterex.FirmwareUpdater
+{
+    public enum DeviceType
+    {
+        Unknown,
+        FM,
+        AT,
+        TM,
+        FMB,
+        TSM
+    }
+}

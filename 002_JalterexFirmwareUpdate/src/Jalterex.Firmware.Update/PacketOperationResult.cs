@@ -1,0 +1,8 @@
+namespace Jalterex.FirmwareUpdater
+{
+    public enum PacketOperationResult
+    {
+        Ack,
+        AckWithC,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Jalterex.FirmwareUpdater
+{
+    public enum PortType
+    {
+        Unknown,
+        COM,
+        BlueTooth,
+    }
+}

@@ -1,0 +1,14 @@
+namespace Jalterex.FirmwareUpdater
+{
+    public enum ValidateVersionError
+    {
+        Timeout,
+        NotAllowedImei,
+        NotAllowedVersion,
+        NotCompatible,
+        WrongVersion,
+        WrongDeviceId,
+        WrongSpecId,
+        Error
+    }
+}

@@ -1,0 +1,11 @@
+namespace Jalterex.Firmware
+{
+    public enum UartBootModeStatusType
+    {
+        Ok,
+        FotaRunning,
+        NoSdCard,
+        AnotherPortRunning,
+        NoFreeSpace
+    }
+}
