@@ -21,6 +21,11 @@ namespace Jalterex.Firmware
         TransmissionTotalDataCount,
         TransmissionCorruptedDataCount,
         TransmissionValidDataCount,
-        TransmissionEnded
+        TransmissionEnded,
+        Initted,
+        Started,
+        Working,
+        ChunkWritten,
+        Finished
     }
 }

@@ -58,6 +58,8 @@ namespace Jalterex.FirmwareUpdater
 
                 x = Normalize(x);
                 y = Normalize(y);
+                if (int.TryParse(x, out var xNumber) && int.TryParse(y, out var yNumber))
+                    return xNumber.CompareTo(yNumber);
 
                 return StringComparer.OrdinalIgnoreCase.Compare(x, y);
             }
