@@ -22,7 +22,7 @@ namespace Jalterex.Tests
 
             Assert.Equal(SerialPort.GetPortNames().OrderBy(n => n, StringComparer.OrdinalIgnoreCase), names);
             var comparer = ((SortedSet<string>)names).Comparer;
-            Assert.Equal(new[] { "COM1", "com2", "COM3" }, new SortedSet<string>(new[] { "COM3", "COM1", "com2" }, comparer));
+            Assert.Equal(new[] { "COM1", "com2", "COM10" }, new SortedSet<string>(new[] { "COM10", "COM1", "com2" }, comparer));
         }
 
         [Fact]

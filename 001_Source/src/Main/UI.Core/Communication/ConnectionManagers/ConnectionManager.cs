@@ -30,7 +30,6 @@ using UI.Core.Communication.Responses.AdvancedResponses.Parsers;
 using UI.Core.Container;
 using UI.Core.Conventions;
 using UI.Core.EventMessenger;
-using UI.Core.Exceptions;
 using UI.Core.Helpers;
 using UI.Core.Helpers.Enums;
 using UI.Core.Helpers.Enums.AdvancedCommand;
@@ -1681,7 +1680,7 @@ namespace UI.Core.Communication.ConnectionManagers
             var bytesToTake = DetermineBytesToTake(fileBytes.Length, offset, chunkSize);
             byte[] payload = new byte[bytesToTake];
             Array.Copy(fileBytes, offset, payload, 0, bytesToTake);
-            return SendPacketToDevice(packetId, payload, cancellationToken);
+            return SendPacketToDevice(IPAddress.HostToNetworkOrder(packetId), payload, cancellationToken);
         }
         
         public async Task<Result<DownloadItem>> DownloadFileFromPath(string filePath, CancellationToken cancellationToken, bool shouldReceiveAdditionalResponses = false)

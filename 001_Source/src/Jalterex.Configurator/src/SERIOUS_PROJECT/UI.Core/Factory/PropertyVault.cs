@@ -1,4 +1,3 @@
-using Configuration.Generator.Conventions;
 using Configuration.Generator.Shared.XmlModels;
 using FMB.Portation;
 using log4net;

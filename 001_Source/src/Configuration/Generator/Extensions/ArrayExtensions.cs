@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+
+namespace Configuration.Generator.Extensions
+{
+    public static class ArrayExtensions
+    {
+        /// <summary>Splits the array into consecutive chunks of <paramref name="size"/> items; the last chunk holds the rest.</summary>
+        public static IEnumerable<T[]> Split<T>(this T[] array, int size)
+        {
+            if (array == null)
+            {
+                throw new ArgumentNullException(nameof(array));
+            }
+
+            if (size <= 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(size));
+            }
+
+            return SplitIterator(array, size);
+        }
+
+        private static IEnumerable<T[]> SplitIterator<T>(T[] array, int size)
+        {
+            for (var offset = 0; offset < array.Length; offset += size)
+            {
+                var chunk = new T[Math.Min(size, array.Length - offset)];
+                Array.Copy(array, offset, chunk, 0, chunk.Length);
+                yield return chunk;
+            }
+        }
+    }
+}
