@@ -2,8 +2,10 @@
 //
 // A command is an ASCII line "cfg_name[:arg,arg…]\r", each arg escaped as a URI data string. Answers are lines ended by
 // "\r" ("<TAG>:key=value;…", values escaped), except the parameter dump "<CFG_PARAMS>:n\r" + n lines "id=value\r" +
-// 17 1C 14 00 0D. cfg_log:1, cfg_disconnect and cfg_reboot are not answered. Each connection is a session: it starts
-// with the log off and the keyword not entered.
+// 17 1C 14 00 0D. cfg_log:1, cfg_disconnect and cfg_reboot are not answered; cfg_log:0 is answered "<LOG>:0\r" only
+// when the log is already off (when it is on, the log lines just stop, so that no answer is left behind for a caller
+// that does not read one, as CaptureLog). Each connection is a session: it starts with the log off and the keyword
+// not entered.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -91,11 +93,11 @@ namespace DeviceStub
                 case "cfg_info":
                     return Line("<INFO>", ("IMEI", Imei), ("TYPE", Type), ("NAME", c.DeviceName), ("FW", Version), ("PROTO", c.ProtocolVersion.ToString()));
                 case "cfg_log":
+                    var wasEnabled = c.LogEnabled;
                     c.LogEnabled = args[0] == "1";
-                    if (!c.LogEnabled)
-                        return "<LOG>:0\r";
-                    _ = LogLoop(connection, ++_logGeneration);
-                    return string.Empty;
+                    if (c.LogEnabled && !wasEnabled)
+                        _ = LogLoop(connection, ++_logGeneration);
+                    return c.LogEnabled || wasEnabled ? string.Empty : "<LOG>:0\r";
                 case "cfg_getparams":
                     return Dump();
                 case "cfg_setparam":

@@ -1,6 +1,6 @@
 namespace UI.Core.Communication.Commands
 {
-    /// <summary>Turns the device log off; answered by <c>&lt;LOG&gt;:0\r</c>.</summary>
+    /// <summary>Turns the device log off; a device whose log is already off answers <c>&lt;LOG&gt;:0\r</c> (one whose log is on just stops it).</summary>
     public sealed class DisableLogCommand : TextCommand
     {
         private DisableLogCommand() : base("cfg_log", "0")
