@@ -186,11 +186,15 @@ namespace DeviceStub
             EndSession(null);
         }
 
+        /// <summary>Writes a log line every period, half a period after the beats of the moment the log was enabled.</summary>
         private async Task LogLoop(DeviceConnection connection, int generation)
         {
-            while (true)
+            var start = DateTime.UtcNow.AddMilliseconds(LogPeriodMilliseconds / 2);
+            for (var beat = 0; ; beat++)
             {
-                await Task.Delay(LogPeriodMilliseconds).ConfigureAwait(false);
+                var due = start.AddMilliseconds(beat * LogPeriodMilliseconds) - DateTime.UtcNow;
+                if (due > TimeSpan.Zero)
+                    await Task.Delay(due).ConfigureAwait(false);
                 string line;
                 lock (Configuration)
                 {
