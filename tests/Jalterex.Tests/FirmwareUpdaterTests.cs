@@ -50,6 +50,7 @@ namespace Jalterex.Tests
                 Assert.Equal(PortType.BlueTooth, port.Type);
                 Assert.True(await port.OpenAsync(5000));
 
+                Assert.Equal(-1, await port.ReadAsync(new byte[64], 200));
                 Assert.True(await port.WriteStringAsync(".ver\r\n"));
                 Assert.Equal("VER:FMB:03.28.07.Rev.00\r\n", await port.ReadStringAsync(5000));
 

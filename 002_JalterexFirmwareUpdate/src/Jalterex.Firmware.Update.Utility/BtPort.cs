@@ -14,6 +14,7 @@ namespace Jalterex.FirmwareUpdater
 		private readonly BluetoothEndPoint _endpoint;
 		private BluetoothClient _client;
 		private Socket _socket;
+		private ReadState _pendingRead;
 
 		public BtPort(string name, DeviceType deviceType)
 			: base(PortType.BlueTooth, name, deviceType)
@@ -143,6 +144,8 @@ namespace Jalterex.FirmwareUpdater
 
 			private CancellationTokenRegistration _registration;
 			private readonly TaskCompletionSource<int> _completion = new TaskCompletionSource<int>();
+			// The socket's receive outlives a cancelled read: the next read takes its bytes.
+			private readonly TaskCompletionSource<int> _received = new TaskCompletionSource<int>();
 
 			public ReadState(BtPort port, Socket socket, CancellationToken cancellationToken)
 			{
@@ -155,6 +158,25 @@ namespace Jalterex.FirmwareUpdater
 
 			public Task<int> Task => _completion.Task;
 
+			public ArraySegment<byte> Target { get; set; }
+
+			public async Task<int> TakeAsync(byte[] array, int offset, int count, CancellationToken cancellationToken)
+			{
+				var cancelled = new TaskCompletionSource<int>();
+				using (cancellationToken.Register(() => cancelled.TrySetResult(-1)))
+				{
+					if (await System.Threading.Tasks.Task.WhenAny(_received.Task, cancelled.Task).ConfigureAwait(false) != _received.Task)
+					{
+						_port._pendingRead = this;
+						return -1;
+					}
+				}
+
+				var received = Math.Min(_received.Task.Result, count);
+				Array.Copy(Target.Array, Target.Offset, array, offset, Math.Max(received, 0));
+				return received;
+			}
+
 			private void OnCompleted(IAsyncResult result)
 			{
 				Release();
@@ -162,11 +184,13 @@ namespace Jalterex.FirmwareUpdater
 				{
 					var received = _socket.EndReceive(result);
 					_port.OnReadCompleted(received);
+					_received.TrySetResult(received);
 					_completion.TrySetResult(received);
 				}
 				catch (Exception ex)
 				{
 					_port.OnReadError(ex);
+					_received.TrySetResult(-1);
 					_completion.TrySetResult(-1);
 				}
 			}
@@ -175,7 +199,8 @@ namespace Jalterex.FirmwareUpdater
 			{
 				Release();
 				_port.OnReadCancelled();
-				_completion.TrySetResult(-1);
+				if (_completion.TrySetResult(-1))
+					_port._pendingRead = this;
 			}
 
 			private void Release()
@@ -203,7 +228,11 @@ namespace Jalterex.FirmwareUpdater
 			if (_client?.Connected != true || _socket == null)
 				return Task.FromResult(-1);
 
-			var state = new ReadState(this, _socket, cancellationToken);
+			var pending = Interlocked.Exchange(ref _pendingRead, null);
+			if (pending != null)
+				return pending.TakeAsync(array, offset, count, cancellationToken);
+
+			var state = new ReadState(this, _socket, cancellationToken) { Target = new ArraySegment<byte>(array, offset, count) };
 			_socket.BeginReceive(array, offset, count, SocketFlags.None, ReadState.Callback, state);
 
 			return state.Task;
@@ -336,6 +365,7 @@ namespace Jalterex.FirmwareUpdater
 
 		private void Release(ref BluetoothClient client, ref Socket socket)
 		{
+			_pendingRead = null;
 			Release(Interlocked.Exchange(ref socket, null));
 			Release(Interlocked.Exchange(ref client, null));
 		}
