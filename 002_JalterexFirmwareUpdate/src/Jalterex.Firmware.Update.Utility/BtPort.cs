@@ -199,8 +199,9 @@ namespace Jalterex.FirmwareUpdater
 			{
 				Release();
 				_port.OnReadCancelled();
-				if (_completion.TrySetResult(-1))
-					_port._pendingRead = this;
+				_port._pendingRead = this;
+				if (!_completion.TrySetResult(-1))
+					Interlocked.CompareExchange(ref _port._pendingRead, null, this);
 			}
 
 			private void Release()
