@@ -1,3 +1,5 @@
+using UI.Core.Communication.ResponseHandlers;
+using UI.Core.Factory;
 using Unity;
 
 namespace UI.Core.Container
@@ -10,8 +12,8 @@ namespace UI.Core.Container
         private static IUnityContainer CreateContainer()
         {
             var container = new UnityContainer();
-            container.RegisterType<Factory.IRuleDependencyCreator, Factory.RuleDependencyCreator>();
-            container.RegisterType<Communication.ResponseHandlers.ILogInListResponseHandler, Communication.ResponseHandlers.LogInListResponseHandler>();
+            container.RegisterType<IRuleDependencyCreator, RuleDependencyCreator>();
+            container.RegisterType<ILogInListResponseHandler, LogInListResponseHandler>();
             return container;
         }
     }
