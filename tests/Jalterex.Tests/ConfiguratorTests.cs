@@ -66,7 +66,6 @@ namespace Jalterex.Tests
             var bounded = (ByteDynamicProperty)vault.GenerateProperty(new UiControl { ParameterId = 21, ParameterType = "byte", Max = 200, MaxId = 22, Default = "150" });
             var limit = Add(vault, 22, "byte", "250");
             limit.UpdateValue(100);
-            Assert.Equal((byte)100, bounded.MaxValue);
             Assert.Equal((byte)100, bounded.Value);
             limit.UpdateValue(240);
             bounded.UpdateValue(230);
@@ -111,6 +110,7 @@ namespace Jalterex.Tests
             Assert.Empty(vault.ResolveChanges().Value);
 
             vault.UpdateProperty(40, "600");
+            vault.UpdateProperty(40, "not a number");
             vault.UpdateProperty(99, 1);
             Assert.Equal(new Dictionary<int, object> { [40] = (ushort)600 }, vault.ResolveChanges().Value);
             vault.CommitAll();

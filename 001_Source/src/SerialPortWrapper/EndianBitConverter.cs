@@ -12,7 +12,10 @@ namespace SerialPortWrapper
         {
             long result = 0;
             for (var i = 0; i < 8; i++)
+            {
                 result = result << 8 | value[startIndex + i];
+            }
+
             return result;
         }
 
@@ -31,16 +34,14 @@ namespace SerialPortWrapper
             return GetBytes(value, 4);
         }
 
-        public static byte[] GetBytes(long value)
-        {
-            return GetBytes(value, 8);
-        }
-
         private static byte[] GetBytes(long value, int size)
         {
             var bytes = new byte[size];
             for (var i = size - 1; i >= 0; i--, value >>= 8)
+            {
                 bytes[i] = (byte)value;
+            }
+
             return bytes;
         }
     }
@@ -60,8 +61,11 @@ namespace SerialPortWrapper
             {
                 crc ^= bytes[i];
                 for (var bit = 0; bit < 8; bit++)
+                {
                     crc = (crc & 1) != 0 ? (ushort)(crc >> 1 ^ 0xA001) : (ushort)(crc >> 1);
+                }
             }
+
             return crc;
         }
     }

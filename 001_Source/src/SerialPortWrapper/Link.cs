@@ -68,7 +68,9 @@ namespace SerialPortWrapper
         {
             var port = Interlocked.Exchange(ref _port, null);
             if (port == null)
+            {
                 return;
+            }
 
             port.CloseAsync(-1).GetAwaiter().GetResult();
             port.Dispose();
@@ -78,7 +80,9 @@ namespace SerialPortWrapper
         {
             var port = _port;
             if (port == null)
+            {
                 return Result.Fail("Not connected", Log);
+            }
 
             var bytes = command.ToBytes();
             return await port.WriteAsync(bytes, 0, bytes.Length, -1, cancellationToken).ConfigureAwait(false)
@@ -108,18 +112,23 @@ namespace SerialPortWrapper
             {
                 var response = take();
                 if (response != null)
+                {
                     return response;
+                }
 
                 var port = _port;
                 if (port == null || cancellationToken.IsCancellationRequested)
+                {
                     return Maybe<Response>.None;
+                }
 
                 var count = await port.ReadAsync(buffer, 0, buffer.Length, -1, cancellationToken).ConfigureAwait(false);
                 if (count <= 0)
+                {
                     return Maybe<Response>.None;
+                }
 
-                for (var i = 0; i < count; i++)
-                    _received.Add(buffer[i]);
+                _received.AddRange(new ArraySegment<byte>(buffer, 0, count));
             }
         }
 
@@ -129,10 +138,14 @@ namespace SerialPortWrapper
             {
                 var j = 0;
                 while (j < terminator.Length && _received[i + j] == terminator[j])
+                {
                     j++;
+                }
 
                 if (j == terminator.Length)
+                {
                     return Take(0, i + terminator.Length);
+                }
             }
 
             return null;
@@ -143,7 +156,9 @@ namespace SerialPortWrapper
             for (var i = 0; i + FrameHeaderSize <= _received.Count; i++)
             {
                 if (_received[i] != FrameStart || _received[i + 1] != protocolId || _received[i + 2] != requestId)
+                {
                     continue;
+                }
 
                 var length = FrameHeaderSize + (_received[i + 5] << 8 | _received[i + 6]) + 2;
                 return _received.Count - i < length ? null : Take(i, length);

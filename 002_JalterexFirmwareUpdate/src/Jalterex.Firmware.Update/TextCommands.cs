@@ -11,8 +11,8 @@ namespace Jalterex.FirmwareUpdater
     // A plain device answers the first forms, a TSM the "tsm." forms.
     internal static class TextCommandParser
     {
-        public static readonly Regex Version = new Regex(@"VER:(?<Type>[A-Za-z]+):(?<Version>[^\r\n]+)\r\n", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-        public static readonly Regex Imei = new Regex(@"IMEI:(?<Imei>\d{15})\r\n", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex Version = new Regex(@"VER:(?<Type>[A-Za-z]+):(?<Version>[^\r\n]+)\r\n", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex Imei = new Regex(@"IMEI:(?<Imei>\d{15})\r\n", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         public static async Task<(bool, DeviceType, string)> TryGetVersion(IPort port, string command, CancellationToken cancellationToken)
         {
@@ -34,7 +34,7 @@ namespace Jalterex.FirmwareUpdater
 
     public static class TryGetVersionCommand
     {
-        public const string Command = ".ver\r\n";
+        private const string Command = ".ver\r\n";
 
         public static Task<(bool, DeviceType, string)> TryGetVersion(IPort port, CancellationToken cancellationToken) =>
             TextCommandParser.TryGetVersion(port, Command, cancellationToken);
@@ -42,7 +42,7 @@ namespace Jalterex.FirmwareUpdater
 
     public static class TryGetTsmVersionCommand
     {
-        public const string Command = "tsm.ver\r\n";
+        private const string Command = "tsm.ver\r\n";
 
         public static Task<(bool, DeviceType, string)> TryGetVersion(IPort port, CancellationToken cancellationToken) =>
             TextCommandParser.TryGetVersion(port, Command, cancellationToken);
@@ -50,7 +50,7 @@ namespace Jalterex.FirmwareUpdater
 
     public static class TryGetImeiCommand
     {
-        public const string Command = ".imei\r\n";
+        private const string Command = ".imei\r\n";
 
         public static Task<(bool, string)> TryGetImei(IPort port, CancellationToken cancellationToken) =>
             TextCommandParser.TryGetImei(port, Command, cancellationToken);
@@ -58,7 +58,7 @@ namespace Jalterex.FirmwareUpdater
 
     public static class TryGetTsmImeiCommand
     {
-        public const string Command = "tsm.imei\r\n";
+        private const string Command = "tsm.imei\r\n";
 
         public static Task<(bool, string)> TryGetImei(IPort port, CancellationToken cancellationToken) =>
             TextCommandParser.TryGetImei(port, Command, cancellationToken);

@@ -28,7 +28,10 @@ namespace Jalterex.Functional
         {
             var result = await task.ConfigureAwait(false);
             if (result.IsSuccess)
+            {
                 action();
+            }
+
             return result;
         }
 
@@ -67,7 +70,10 @@ namespace Jalterex.Functional
         {
             var result = await task.ConfigureAwait(false);
             if (result.IsSuccess)
+            {
                 action(result.Value);
+            }
+
             return result;
         }
 
@@ -75,7 +81,10 @@ namespace Jalterex.Functional
         {
             var result = await task.ConfigureAwait(false);
             if (result.IsFailure)
+            {
                 action();
+            }
+
             return result;
         }
 

@@ -21,7 +21,10 @@ namespace Jalterex.Functional
             get
             {
                 if (HasNoValue)
+                {
                     throw new InvalidOperationException("Maybe has no value.");
+                }
+
                 return _value;
             }
         }

@@ -61,7 +61,10 @@ namespace Jalterex.Functional
             get
             {
                 if (IsFailure)
+                {
                     throw new InvalidOperationException("There is no value for a failure: " + Error);
+                }
+
                 return _value;
             }
         }

@@ -34,7 +34,9 @@ namespace Jalterex.Functional
         public static Result<T> Ensure<T>(this Result<T> result, Func<T, bool> predicate, string error)
         {
             if (result.IsFailure)
+            {
                 return result;
+            }
 
             return predicate(result.Value) ? result : Result.Fail<T>(error);
         }

@@ -21,12 +21,19 @@ namespace Jalterex.Firmware.Core
         }
 
         public Version Version { get; }
+
         public uint DeviceId { get; }
+
         public uint SpecId { get; }
+
         public ArraySegment<byte> Image { get; }
+
         public IReadOnlyList<string> Devices { get; }
+
         public IReadOnlyList<string> Firmwares { get; }
+
         public IReadOnlyDictionary<string, string> Properties { get; }
+
         public IReadOnlyList<ArraySegment<byte>> Frames { get; }
     }
 }

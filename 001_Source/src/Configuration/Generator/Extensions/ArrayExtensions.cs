@@ -8,21 +8,6 @@ namespace Configuration.Generator.Extensions
         /// <summary>Splits the array into consecutive chunks of <paramref name="size"/> items; the last chunk holds the rest.</summary>
         public static IEnumerable<T[]> Split<T>(this T[] array, int size)
         {
-            if (array == null)
-            {
-                throw new ArgumentNullException(nameof(array));
-            }
-
-            if (size <= 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(size));
-            }
-
-            return SplitIterator(array, size);
-        }
-
-        private static IEnumerable<T[]> SplitIterator<T>(T[] array, int size)
-        {
             for (var offset = 0; offset < array.Length; offset += size)
             {
                 var chunk = new T[Math.Min(size, array.Length - offset)];

@@ -10,23 +10,23 @@ namespace UI.Core.Communication.Commands
     /// </summary>
     public sealed class SetParametersCommand : ICommand
     {
-        public const int MaxParameters = 50;
-        public const int MaxLength = 1000;
+        private const int MaxParameters = 50;
+        private const int MaxLength = 1000;
         private const string Name = "cfg_setparam";
+
+        private readonly string _line;
 
         private SetParametersCommand(IList<string> parameters)
         {
             ParameterCount = parameters.Count;
-            Line = Name + ":" + string.Join(";", parameters);
+            _line = Name + ":" + string.Join(";", parameters);
         }
 
         public int ParameterCount { get; }
 
-        private string Line { get; }
-
         public byte[] ToBytes()
         {
-            return Encoding.ASCII.GetBytes(Line + "\r");
+            return Encoding.ASCII.GetBytes(_line + "\r");
         }
 
         /// <summary>Splits the parameters into as many commands as it takes to keep each line within <see cref="MaxParameters"/> and <see cref="MaxLength"/>.</summary>
@@ -48,7 +48,9 @@ namespace UI.Core.Communication.Commands
             }
 
             if (line.Count > 0)
+            {
                 yield return new SetParametersCommand(line);
+            }
         }
     }
 }

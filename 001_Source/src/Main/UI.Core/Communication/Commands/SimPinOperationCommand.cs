@@ -9,9 +9,6 @@ namespace UI.Core.Communication.Commands
         public SimPinOperationCommand(SimPinOperationCode operationCode, string currentPin, string newPin)
             : base("cfg_simpin", ((int)operationCode).ToString(CultureInfo.InvariantCulture), currentPin, newPin)
         {
-            OperationCode = operationCode;
         }
-
-        public SimPinOperationCode OperationCode { get; }
     }
 }

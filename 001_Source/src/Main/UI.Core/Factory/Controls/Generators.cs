@@ -1,4 +1,4 @@
-using System.Globalization;
+using System;
 using Configuration.Generator.Shared.XmlModels;
 
 namespace UI.Core.Factory.Controls
@@ -6,38 +6,15 @@ namespace UI.Core.Factory.Controls
     public enum ControlType
     {
         Text,
-        Password,
-        Number,
-        Object
+        Password
     }
 
     public static class Generators
     {
+        /// <summary>A "pin" parameter is shown in a password control; every other parameter in a text control.</summary>
         public static ControlType DetectControlType(UiControl uiControl)
         {
-            switch (uiControl.ParameterType?.ToLower(CultureInfo.InvariantCulture))
-            {
-                case "pin":
-                    return ControlType.Password;
-
-                case "object":
-                    return ControlType.Object;
-
-                case "byte":
-                case "int16":
-                case "uint16":
-                case "int32":
-                case "uint32":
-                case "int64":
-                case "bitmask":
-                case "uint64":
-                case "float":
-                case "double":
-                    return ControlType.Number;
-
-                default:
-                    return ControlType.Text;
-            }
+            return string.Equals(uiControl.ParameterType, "pin", StringComparison.OrdinalIgnoreCase) ? ControlType.Password : ControlType.Text;
         }
     }
 }

@@ -10,13 +10,16 @@ namespace UI.Core.Communication.Commands.AdvancedCommands
     /// </summary>
     public sealed class AdvancedCommand : ICommand
     {
+        private readonly CommandId _commandId;
+        private readonly byte[] _payload;
+
         public AdvancedCommand(byte protocolId, byte requestId, CommandId commandId, ResponseId expectedResponseId, byte[] payload, int timeoutOverride)
         {
             ProtocolId = protocolId;
             RequestId = requestId;
-            CommandId = commandId;
+            _commandId = commandId;
             ExpectedResponseId = expectedResponseId;
-            Payload = payload ?? new byte[0];
+            _payload = payload ?? new byte[0];
             TimeoutOverride = timeoutOverride;
         }
 
@@ -24,25 +27,21 @@ namespace UI.Core.Communication.Commands.AdvancedCommands
 
         public byte RequestId { get; }
 
-        public CommandId CommandId { get; }
-
         public ResponseId ExpectedResponseId { get; }
-
-        public byte[] Payload { get; }
 
         /// <summary>Milliseconds to wait for an answer; 0 keeps the connection's timeout.</summary>
         public int TimeoutOverride { get; }
 
         public byte[] ToBytes()
         {
-            var bytes = new byte[Link.FrameHeaderSize + Payload.Length + 2];
+            var bytes = new byte[Link.FrameHeaderSize + _payload.Length + 2];
             bytes[0] = Link.FrameStart;
             bytes[1] = ProtocolId;
             bytes[2] = RequestId;
-            Buffer.BlockCopy(EndianBitConverter.GetBytes((ushort)CommandId), 0, bytes, 3, 2);
-            Buffer.BlockCopy(EndianBitConverter.GetBytes((ushort)Payload.Length), 0, bytes, 5, 2);
-            Buffer.BlockCopy(Payload, 0, bytes, Link.FrameHeaderSize, Payload.Length);
-            ushort crc = Crc16.ComputeChecksum(bytes, 1, Link.FrameHeaderSize - 1 + Payload.Length);
+            Buffer.BlockCopy(EndianBitConverter.GetBytes((ushort)_commandId), 0, bytes, 3, 2);
+            Buffer.BlockCopy(EndianBitConverter.GetBytes((ushort)_payload.Length), 0, bytes, 5, 2);
+            Buffer.BlockCopy(_payload, 0, bytes, Link.FrameHeaderSize, _payload.Length);
+            ushort crc = Crc16.ComputeChecksum(bytes, 1, Link.FrameHeaderSize - 1 + _payload.Length);
             Buffer.BlockCopy(EndianBitConverter.GetBytes(crc), 0, bytes, bytes.Length - 2, 2);
             return bytes;
         }

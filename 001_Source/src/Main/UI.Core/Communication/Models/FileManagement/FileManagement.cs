@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using UI.Core.Helpers.Enums.FileManagement;
 
 namespace UI.Core.Communication.Models.FileManagement
@@ -10,31 +9,25 @@ namespace UI.Core.Communication.Models.FileManagement
     /// </summary>
     public sealed class FileManagement
     {
+        private readonly FileManagementCommand _command;
+        private readonly FileManagementParameter[] _parameters;
+
         public FileManagement(FileManagementCommand command, FileManagementParameter[] parameters)
         {
-            Command = command;
-            Parameters = parameters ?? new FileManagementParameter[0];
+            _command = command;
+            _parameters = parameters;
         }
-
-        public FileManagementCommand Command { get; }
-
-        public FileManagementParameter[] Parameters { get; }
 
         public byte[] ToBytes()
         {
             var bytes = new List<byte>();
-            bytes.AddRange(new FileManagementParameter(FileManagementRequestParameter.Command, FileManagementParameterValue<byte>.Create((byte)Command)).ToBytes());
-            foreach (var parameter in Parameters)
+            bytes.AddRange(new FileManagementParameter(FileManagementRequestParameter.Command, FileManagementParameterValue<byte>.Create((byte)_command)).ToBytes());
+            foreach (var parameter in _parameters)
             {
                 bytes.AddRange(parameter.ToBytes());
             }
 
             return bytes.ToArray();
-        }
-
-        public override string ToString()
-        {
-            return $"{Command}: {string.Join(", ", Parameters.Select(x => x.ToString()))}";
         }
     }
 }
