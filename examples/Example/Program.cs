@@ -31,7 +31,9 @@ namespace Jalterex.Example
             }
 
             var info = await manager.GetDeviceInfo(token);
-            Console.WriteLine(info.IsSuccess ? "Device: " + info.Value : "No device info: " + info.Error);
+            Console.WriteLine(info.IsSuccess
+                ? $"Device: {info.Value.DeviceName} ({info.Value.DeviceType}) IMEI {info.Value.Imei}, firmware {info.Value.FirmwareVersion}, protocol {info.Value.ProtocolVersion}"
+                : "No device info: " + info.Error);
 
             var before = await manager.ReadConfiguration(token);
             Console.WriteLine($"Read {before.Value.Count} parameters; {parameterId} = {Find(before.Value, parameterId)}");
