@@ -29,9 +29,9 @@ namespace Jalterex.Tests
         [Theory]
         [InlineData(64)]
         [InlineData(32)]
-        public void F2_XimMinificatorKeepsHeaderAndMinifiesImageFromItsOffset(int bits)
+        public void F2_XimMinificatorKeepsHeaderAndMinifiesOnlyTheImageSegment(int bits)
         {
-            var image = new ArraySegment<byte>(new byte[] { 0xEE, 0xEE, 1, 2, 3, 4, 5 }, 2, 5);
+            var image = new ArraySegment<byte>(new byte[] { 0xEE, 0xEE, 1, 2, 3, 4, 5, 0xEE }, 2, 5);
             var frames = new List<ArraySegment<byte>> { image };
             var full = new FrameContainer(new Version(3, 28), 0x12, 7, image, new[] { "FMB920" }, new[] { "03.28.07" },
                 new Dictionary<string, string> { ["k"] = "v" }, frames);

@@ -84,7 +84,7 @@ namespace Jalterex.Firmware
 
         public static FirmwareUpdateResult NotAcceptedVersion()
         {
-            return new FirmwareUpdateResult(FirmwareUpdateResultType.NotAcceptedInvalidHeader, Firmware.Transmission.NotAllowed);
+            return new FirmwareUpdateResult(FirmwareUpdateResultType.NotAcceptedNotAllowed, Firmware.Transmission.NotAllowed);
         }
 
         public static FirmwareUpdateResult NotAcceptedDeviceId()

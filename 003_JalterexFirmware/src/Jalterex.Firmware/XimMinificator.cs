@@ -26,7 +26,7 @@ namespace Jalterex.Firmware
         {
             var arr = fullContainer.Image.Array;
             var offset = fullContainer.Image.Offset;
-            var xim = arr.Skip(offset).Take(arr.Length - offset).ToArray();
+            var xim = arr.Skip(offset).Take(fullContainer.Image.Count).ToArray();
 
             var size = M2M_XIM_GetMinifiedSize(xim, xim.Length);
 
@@ -61,7 +61,7 @@ namespace Jalterex.Firmware
         {
             var arr = fullContainer.Image.Array;
             var offset = fullContainer.Image.Offset;
-            var xim = arr.Skip(offset).Take(arr.Length - offset).ToArray();
+            var xim = arr.Skip(offset).Take(fullContainer.Image.Count).ToArray();
 
             var size = M2M_XIM_GetMinifiedSize(xim, xim.Length);
 
