@@ -52,7 +52,9 @@ namespace Jalterex.Tests
 
                 Assert.Equal(-1, await port.ReadAsync(new byte[64], 200));
                 Assert.True(await port.WriteStringAsync(".ver\r\n"));
-                Assert.Equal("VER:FMB:03.28.07.Rev.00\r\n", await port.ReadStringAsync(5000));
+                var head = new byte[4];
+                Assert.Equal(4, await port.ReadAsync(head, 5000));
+                Assert.Equal("VER:FMB:03.28.07.Rev.00\r\n", Encoding.ASCII.GetString(head) + await port.ReadStringAsync(5000));
 
                 Assert.True(await port.WriteAsync(Encoding.ASCII.GetBytes(".imei\r\n")));
                 var imei = await port.ReadRegexAsync(new Regex(@"IMEI:(\d+)\r\n"), 5000);

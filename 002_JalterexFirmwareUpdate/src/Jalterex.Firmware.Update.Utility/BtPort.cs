@@ -144,8 +144,9 @@ namespace Jalterex.FirmwareUpdater
 
 			private CancellationTokenRegistration _registration;
 			private readonly TaskCompletionSource<int> _completion = new TaskCompletionSource<int>();
-			// The socket's receive outlives a cancelled read: the next read takes its bytes.
+			// The socket's receive outlives a cancelled read: the next reads take its bytes.
 			private readonly TaskCompletionSource<int> _received = new TaskCompletionSource<int>();
+			private int _taken;
 
 			public ReadState(BtPort port, Socket socket, CancellationToken cancellationToken)
 			{
@@ -172,8 +173,11 @@ namespace Jalterex.FirmwareUpdater
 					}
 				}
 
-				var received = Math.Min(_received.Task.Result, count);
-				Array.Copy(Target.Array, Target.Offset, array, offset, Math.Max(received, 0));
+				var received = Math.Min(_received.Task.Result - _taken, count);
+				Array.Copy(Target.Array, Target.Offset + _taken, array, offset, Math.Max(received, 0));
+				_taken += Math.Max(received, 0);
+				if (_taken < _received.Task.Result)
+					_port._pendingRead = this;
 				return received;
 			}
 
@@ -300,7 +304,7 @@ namespace Jalterex.FirmwareUpdater
 			private void OnCancelled()
 			{
 				_completion.TrySetResult(DiscoverDeviceResult.Cancelled);
-				_component.Dispose();
+				_component?.Dispose();
 			}
 
 			private void OnProgress(object sender, DiscoverDevicesEventArgs e)

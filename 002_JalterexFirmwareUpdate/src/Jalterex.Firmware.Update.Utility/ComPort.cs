@@ -11,6 +11,7 @@ namespace Jalterex.FirmwareUpdater
 	{
 		private SerialPort _port;
 		private Stream _stream;
+		private ReadState _pendingRead;
 
 		public ComPort(string name, DeviceType deviceType)
 			: base(PortType.COM, name, deviceType)
@@ -179,6 +180,9 @@ namespace Jalterex.FirmwareUpdater
 			
 			private CancellationTokenRegistration _registration;
 			private readonly TaskCompletionSource<int> _completion = new TaskCompletionSource<int>();
+			// The stream's read outlives a cancelled read: the next reads take its bytes.
+			private readonly TaskCompletionSource<int> _received = new TaskCompletionSource<int>();
+			private int _taken;
 
 			public ReadState(ComPort port, Stream stream, CancellationToken cancellationToken)
 			{
@@ -191,11 +195,35 @@ namespace Jalterex.FirmwareUpdater
 
 			public Task<int> Task => _completion.Task;
 
+			public ArraySegment<byte> Target { get; set; }
+
+			public async Task<int> TakeAsync(byte[] array, int offset, int count, CancellationToken cancellationToken)
+			{
+				var cancelled = new TaskCompletionSource<int>();
+				using (cancellationToken.Register(() => cancelled.TrySetResult(-1)))
+				{
+					if (await System.Threading.Tasks.Task.WhenAny(_received.Task, cancelled.Task).ConfigureAwait(false) != _received.Task)
+					{
+						_port._pendingRead = this;
+						return -1;
+					}
+				}
+
+				var received = Math.Min(_received.Task.Result - _taken, count);
+				Array.Copy(Target.Array, Target.Offset + _taken, array, offset, Math.Max(received, 0));
+				_taken += Math.Max(received, 0);
+				if (_taken < _received.Task.Result)
+					_port._pendingRead = this;
+				return received;
+			}
+
 			private void OnCancelled()
 			{
 				Release();
 				_port.OnReadCancelled();
-				_completion.TrySetResult(-1);
+				_port._pendingRead = this;
+				if (!_completion.TrySetResult(-1))
+					Interlocked.CompareExchange(ref _port._pendingRead, null, this);
 			}
 			
 			private void OnCompleted(IAsyncResult result)
@@ -205,11 +233,13 @@ namespace Jalterex.FirmwareUpdater
 				{
 					var readed = _stream.EndRead(result);
 					_port.OnReadCompleted();
+					_received.TrySetResult(readed);
 					_completion.TrySetResult(readed);
 				}
 				catch (Exception ex)
 				{
 					_port.OnReadError(ex);
+					_received.TrySetResult(-1);
 					_completion.TrySetResult(-1);
 				}
 			}
@@ -240,7 +270,11 @@ namespace Jalterex.FirmwareUpdater
 			if (stream == null)
 				return Task.FromResult(-1);
 			
-			var context = new ReadState(this, stream, cancellationToken);
+			var pending = Interlocked.Exchange(ref _pendingRead, null);
+			if (pending != null)
+				return pending.TakeAsync(array, offset, count, cancellationToken);
+
+			var context = new ReadState(this, stream, cancellationToken) { Target = new ArraySegment<byte>(array, offset, count) };
 			stream.BeginRead(array, offset, count, ReadState.Callback, context);
 
 			return context.Task;
@@ -312,6 +346,7 @@ namespace Jalterex.FirmwareUpdater
 
 		private void Release(ref SerialPort port, ref Stream stream)
 		{
+			_pendingRead = null;
 			Release(Interlocked.Exchange(ref stream, null));
 			Release(Interlocked.Exchange(ref port, null));
 		}

@@ -14,7 +14,7 @@ namespace Jalterex.FirmwareUpdater
 
         public override async Task<Device> TryExecute(IPort port, int timeout, CancellationToken cancellationToken)
         {
-            using (var cancellation = TimeCancellation.FromMilliseconds(5000))
+            using (var cancellation = TimeCancellation.FromMilliseconds(timeout > 0 ? timeout : 5000, cancellationToken))
             {
                 var (versionSuccess, deviceType, version) = await DetectVersion(port, cancellation).ConfigureAwait(false);
                 if (!versionSuccess)
