@@ -36,13 +36,17 @@ namespace Jalterex.Example
                 : "No device info: " + info.Error);
 
             var before = await manager.ReadConfiguration(token);
-            Console.WriteLine($"Read {before.Value.Count} parameters; {parameterId} = {Find(before.Value, parameterId)}");
+            Console.WriteLine(before.IsSuccess
+                ? $"Read {before.Value.Count} parameters; {parameterId} = {Find(before.Value, parameterId)}"
+                : "Read failed: " + before.Error);
 
             var stored = await manager.StoreConfiguration(new Dictionary<int, object> { { parameterId, args[2] } }, new DeviceFeatures(), token);
             Console.WriteLine(stored.IsSuccess ? "Stored." : "Store failed: " + stored.Error);
 
             var after = await manager.ReadConfiguration(token);
-            Console.WriteLine($"Read back: {parameterId} = {Find(after.Value, parameterId)}");
+            Console.WriteLine(after.IsSuccess
+                ? $"Read back: {parameterId} = {Find(after.Value, parameterId)}"
+                : "Read back failed: " + after.Error);
 
             await manager.Disconnect(address, token);
             return stored.IsSuccess ? 0 : 1;

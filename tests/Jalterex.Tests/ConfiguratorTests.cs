@@ -62,11 +62,13 @@ namespace Jalterex.Tests
             Assert.Equal((ushort)300, withDefault.GetValue());
             Assert.False(withDefault.WasModified);
 
-            // 21's upper limit is its own Max (200) and parameter 22's value, once 22 exists
+            // 21's (and 20's) upper limit is its own Max (200) and parameter 22's value, once 22 exists
             var bounded = (ByteDynamicProperty)vault.GenerateProperty(new UiControl { ParameterId = 21, ParameterType = "byte", Max = 200, MaxId = 22, Default = "150" });
+            var sharing = (ByteDynamicProperty)vault.GenerateProperty(new UiControl { ParameterId = 20, ParameterType = "byte", Max = 200, MaxId = 22, Default = "150" });
             var limit = Add(vault, 22, "byte", "250");
             limit.UpdateValue(100);
             Assert.Equal((byte)100, bounded.Value);
+            Assert.Equal((byte)100, sharing.Value);
             limit.UpdateValue(240);
             bounded.UpdateValue(230);
             Assert.Equal((byte)200, bounded.Value);

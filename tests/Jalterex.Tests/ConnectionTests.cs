@@ -114,6 +114,7 @@ namespace Jalterex.Tests
                 Assert.Equal("30", values[1000]);
                 Assert.Equal("30", device.Server.State.Configuration.Stored[1000]);
                 manager.Link.Close();
+                Assert.Equal("Failed read configuration", (await manager.ReadConfiguration(Token)).Error);
             }
         }
     }

@@ -80,6 +80,7 @@ namespace Jalterex.Tests
                     var deleted = await manager.DeleteFilesFromDevice(path, Token);
                     Assert.True(deleted.IsSuccess, deleted.Error);
                     Assert.False(state.Files.ContainsKey(path));
+                    Assert.StartsWith("An error occured while parsing file removal ACK.", (await manager.DeleteFilesFromDevice(path, Token)).Error);
                     Assert.True((await manager.RequestFileInfo(path, Token)).IsFailure);
                     Assert.Equal(new[] { "capture_002.bin" }, (await manager.GetDumpFilesStructure(Token)).Value.FileNames);
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DeviceStub;
@@ -66,6 +67,13 @@ namespace Jalterex.Tests
                 Assert.Equal("fleet.example.com", s.Config.Stored[2004]);
                 var read = await s.Manager.ReadConfiguration(Token);
                 Assert.Equal("60", read.Value.Single(v => (int)v.Key == 1000).Value);
+
+                // a device that does not answer the store command fails the reset after the manager's timeout
+                s.Device.Server.Handlers.Insert(0, (c, b, n) => Encoding.ASCII.GetString(b, 0, Math.Min(n, 9)) == "cfg_save\r" ? 9 : DeviceConnection.NotMine);
+                var silent = s.Manager.ResetToDefault(CancellationToken.None);
+                Assert.Same(silent, await Task.WhenAny(silent, Task.Delay(TimeSpan.FromSeconds(45))));
+                Assert.Equal("Failed get responce", (await silent).Error);
+                s.Device.Server.Handlers.RemoveAt(0);
 
                 s.Config.Keyword = "secret1"; // a keyword the session has not entered: the device refuses
                 Assert.Equal("Reset failed", (await s.Manager.ResetToDefault(Token)).Error);

@@ -53,7 +53,18 @@ namespace SerialPortWrapper
                 return Result.Fail($"Unable to create port {target}: {ex.Message}", Log);
             }
 
-            if (!await port.OpenAsync(-1, cancellationToken).ConfigureAwait(false))
+            bool opened;
+            try
+            {
+                opened = await port.OpenAsync(-1, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception)
+            {
+                port.Dispose();
+                throw;
+            }
+
+            if (!opened)
             {
                 port.Dispose();
                 return Result.Fail($"Unable to open port {target}", Log);

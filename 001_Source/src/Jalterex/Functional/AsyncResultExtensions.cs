@@ -54,6 +54,12 @@ namespace Jalterex.Functional
             return result.IsSuccess ? await func(result.Value).ConfigureAwait(false) : Result.Fail(result.Error);
         }
 
+        public static async Task<Result> OnSuccess<T>(this Task<Result<T>> task, Func<T, Result> func)
+        {
+            var result = await task.ConfigureAwait(false);
+            return result.IsSuccess ? func(result.Value) : Result.Fail(result.Error);
+        }
+
         public static async Task<Result<K>> OnSuccess<T, K>(this Task<Result<T>> task, Func<T, Result<K>> func)
         {
             var result = await task.ConfigureAwait(false);

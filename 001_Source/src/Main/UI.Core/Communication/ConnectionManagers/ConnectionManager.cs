@@ -228,7 +228,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     await TaskEx.Delay(1000, cancellationToken).ConfigureAwait(false);
                 }
 
-                return default(Result<List<ResponseValue>>);
+                return Result.Fail<List<ResponseValue>>("Failed read configuration");
             }
             finally
             {
@@ -349,6 +349,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
                     if (result.IsFailure)
                     {
+                        Link.Close();
                         return Result.Fail<KeywordInfo>("Failed to disable log");
                     }
                 }
@@ -358,7 +359,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 if (disableLog)
                 {
                     await Link.WriteAsync(EnableLogCommand.Default, cancellationToken)
-                        .OnSuccess(() => Link.Close()).ConfigureAwait(false);
+                        .OnBoth(_ => Link.Close()).ConfigureAwait(false);
                 }
 
                 return keywordInfo;
@@ -420,6 +421,7 @@ namespace UI.Core.Communication.ConnectionManagers
 
                 if (result.IsFailure)
                 {
+                    Link.Close();
                     return Result.Fail<string>("Failed to disable log");
                 }
 
@@ -428,7 +430,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 0x0D }), Timeout, "Timeout", cancellationToken).ToResult("Failed to get unlock code")).ConfigureAwait(false);
 
                 await Link.WriteAsync(EnableLogCommand.Default, cancellationToken)
-                    .OnSuccess(() => Link.Close()).ConfigureAwait(false);
+                    .OnBoth(_ => Link.Close()).ConfigureAwait(false);
 
                 if (unlockCode.IsFailure)
                 {
@@ -478,7 +480,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 0x0D }), Timeout, "Timeout", cancellationToken).ToResult("Failed reset to default"))
                     .Ensure(response => string.Equals(response.Text, "<DEFAULT_CFG_END>\r", StringComparison.Ordinal), "Reset failed")
                     .OnSuccess(response => Link.WriteAsync(storeConfigurationCommand, cancellationToken))
-                    .OnSuccess(() => Link.ReadAsync(cancellationToken, new byte[] { 0x0D }).ToResult("Failed get responce"))
+                    .OnSuccess(() => ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(token, new byte[] { 0x0D }), Timeout, "Timeout", cancellationToken).ToResult("Failed get responce"))
                     .OnSuccess(response => GetStoreConfigurationValue(response))
                     .Ensure(value => value == 1, "Save command failed").ConfigureAwait(false);
             }
@@ -691,6 +693,11 @@ namespace UI.Core.Communication.ConnectionManagers
             {
                 byte[] payload = extendedStatusDataGroup.Value();
                 Maybe<AdvancedCommand> command = _commandFactory.CreateCommand(commandId, payload, 0);
+
+                if (command.HasNoValue)
+                {
+                    return Result.Fail<List<ResponseValue>>("Invalid command");
+                }
 
                 Result<int> additionalResponsesCount = await Link.WriteAsync(command.Value, cancellationToken)
                     .OnSuccess(() => AdvancedReadInternal(command.Value, ResponseId.Ack, cancellationToken))
@@ -1109,6 +1116,11 @@ namespace UI.Core.Communication.ConnectionManagers
             {
                 Result<AdvancedCommand> command = _commandFactory.CreateCommand(CommandId.StartDiscoveringBleDevices, SerialPortReadRecordsTimeout).ToResult("Invalid command");
 
+                if (command.IsFailure)
+                {
+                    return Result.Fail<List<ResponseValue>>(command.Error);
+                }
+
                 Result<int> additionalResponsesCount = await Link.WriteAsync(command.Value, cancellationToken)
                     .OnSuccess(() => AdvancedReadInternal(command.Value, ResponseId.Ack, cancellationToken))
                     .OnSuccess(response => response.ToAdditionalResponsesCount(ResponseId.Ack)).ConfigureAwait(false);
@@ -1121,11 +1133,18 @@ namespace UI.Core.Communication.ConnectionManagers
                 Log.DebugFormat("Expected packets: {0}", additionalResponsesCount.Value);
 
                 var responseValues = new List<ResponseValue>();
+                var responseFailed = false;
                 for (var i = 0; i < additionalResponsesCount.Value; i++)
                 {
                     await AdvancedReadInternal(command.Value, cancellationToken)
+                        .OnFailure(() => responseFailed = true)
                         .OnSuccess(response => AdditionalBleDiscoveryInfoMessageResponse(response))
                         .OnSuccess(values => responseValues.AddRange(values)).ConfigureAwait(false);
+
+                    if (responseFailed)
+                    {
+                        return Result.Fail<List<ResponseValue>>("Crc failed.");
+                    }
                 }
                 
                 return Result.Ok(responseValues);
@@ -1144,6 +1163,11 @@ namespace UI.Core.Communication.ConnectionManagers
             {
                 Result<AdvancedCommand> command = _commandFactory.CreateCommand(CommandId.GetBleAvailableServices, address, SerialPortReadRecordsTimeout).ToResult("Invalid command");
 
+                if (command.IsFailure)
+                {
+                    return Result.Fail<List<ResponseValue>>(command.Error);
+                }
+
                 Result<int> additionalResponsesCount = await Link.WriteAsync(command.Value, cancellationToken)
                     .OnSuccess(() => AdvancedReadInternal(command.Value, ResponseId.Ack, cancellationToken))
                     .OnSuccess(response => response.ToAdditionalResponsesCount(ResponseId.Ack)).ConfigureAwait(false);
@@ -1156,14 +1180,21 @@ namespace UI.Core.Communication.ConnectionManagers
                 Log.DebugFormat("Expected packets: {0}", additionalResponsesCount.Value);
 
                 var responseValues = new List<ResponseValue>();
+                var responseFailed = false;
                 for (var i = 0; i < additionalResponsesCount.Value; i++)
                 {
                     await AdvancedReadInternal(command.Value, cancellationToken)
+                        .OnFailure(() => responseFailed = true)
                         .OnSuccess(response =>
                         {
                             var values = new BleServicesParser(response).GetValue();
                             responseValues.AddRange(values);
                         }).ConfigureAwait(false);
+
+                    if (responseFailed)
+                    {
+                        return Result.Fail<List<ResponseValue>>("Crc failed.");
+                    }
                 }
                 
                 return Result.Ok(responseValues);
@@ -1234,6 +1265,12 @@ namespace UI.Core.Communication.ConnectionManagers
             try
             {
                 Result<AdvancedCommand> command = _commandFactory.CreateCommand(CommandId.UploadCapturedAccData, 0).ToResult("Invalid command");
+
+                if (command.IsFailure)
+                {
+                    return Result.Fail<List<AccResult>>(command.Error);
+                }
+
                 Result<int> additionalResponses = await Link.WriteAsync(command.Value, cancellationToken)
                     .OnSuccess(() => AdvancedReadInternal(command.Value, ResponseId.Ack, cancellationToken))
                     .OnSuccess(response => response.ToAdditionalResponsesCount(ResponseId.Ack)).ConfigureAwait(false);
@@ -1246,10 +1283,17 @@ namespace UI.Core.Communication.ConnectionManagers
                 Log.DebugFormat("Expected packets: {0}", additionalResponses.Value);
 
                 List<AdvancedResponse> responses = new List<AdvancedResponse>();
+                bool responseFailed = false;
                 for (int i = 0; i < additionalResponses.Value; i++)
                 {
                     await AdvancedReadInternal(command.Value, cancellationToken)
+                        .OnFailure(() => responseFailed = true)
                         .OnSuccess(response => responses.Add(response)).ConfigureAwait(false);
+
+                    if (responseFailed)
+                    {
+                        return Result.Fail<List<AccResult>>("Crc failed.");
+                    }
                 }
 
                 AccResultParser accResultParser = new AccResultParser(responses);
@@ -1284,6 +1328,11 @@ namespace UI.Core.Communication.ConnectionManagers
                 });
 
                 Result<AdvancedCommand> downloadCaptureCommand = _commandFactory.CreateCommand(CommandId.FileManagement, fileManagement.ToBytes(), 0).ToResult("Invalid command");
+
+                if (downloadCaptureCommand.IsFailure)
+                {
+                    return Result.Fail<FileDumpStructure>(downloadCaptureCommand.Error);
+                }
                 
                 Result<List<AdvancedResponse>> additionalResponses = await GetAdditionalResponses(downloadCaptureCommand.Value, ResponseId.Ack, cancellationToken).ConfigureAwait(false);
                 if (additionalResponses.IsFailure)
@@ -1374,6 +1423,11 @@ namespace UI.Core.Communication.ConnectionManagers
                 CommandParametersInfo commandParametersInfoValue = parametersForUpload.Value;
                 Result<AdvancedCommand> uploadNotificationCommand = _commandFactory.CreateCommand(CommandId.FileManagement, commandParametersInfoValue.CommandParameters.ToBytes(), 0)
                     .ToResult("Invalid command");
+
+                if (uploadNotificationCommand.IsFailure)
+                {
+                    return Result.Fail<FileUploadInfo>(uploadNotificationCommand.Error);
+                }
         
                 Log.Info("Parsing device ACK to certificate file uploading");
                 Result<byte> ackValue = await Link.WriteAsync(uploadNotificationCommand.Value, cancellationToken)
@@ -1411,6 +1465,11 @@ namespace UI.Core.Communication.ConnectionManagers
                 CommandParametersInfo commandParametersInfoValue = parametersForUpload.Value;
                 Result<AdvancedCommand> uploadNotificationCommand = _commandFactory.CreateCommand(CommandId.FileManagement, commandParametersInfoValue.CommandParameters.ToBytes(), 0)
                     .ToResult("Invalid command");
+
+                if (uploadNotificationCommand.IsFailure)
+                {
+                    return Result.Fail<FileUploadInfo>(uploadNotificationCommand.Error);
+                }
         
                 Log.Info("Parsing device ACK to file uploading");
                 Result<byte> ackValue = await Link.WriteAsync(uploadNotificationCommand.Value, cancellationToken)
@@ -1443,6 +1502,11 @@ namespace UI.Core.Communication.ConnectionManagers
                 });
                 Result<AdvancedCommand> requestFileInfoCommand = _commandFactory.CreateCommand(CommandId.FileManagement, requestFileInfo.ToBytes(), 0)
                     .ToResult("Invalid command");
+
+                if (requestFileInfoCommand.IsFailure)
+                {
+                    return Result.Fail<DeviceFileInfo>(requestFileInfoCommand.Error);
+                }
 
                 Log.Info("Parsing device ACK to file uploading");
                 Result<DeviceFileInfo> deviceFileInfo = await Link.WriteAsync(requestFileInfoCommand.Value, cancellationToken)
@@ -1789,13 +1853,16 @@ namespace UI.Core.Communication.ConnectionManagers
                 });
                 Result<AdvancedCommand> deleteCommand = _commandFactory.CreateCommand(CommandId.FileManagement, fileManagement.ToBytes(), 0)
                     .ToResult("InvalidCommand");
+
+                if (deleteCommand.IsFailure)
+                {
+                    return deleteCommand;
+                }
+
                 Log.Info("Parsing ACK to delete request");
-                Result<AdvancedResponse> deleteCommandResult = await Link.WriteAsync(deleteCommand.Value, cancellationToken)
+                Result deleteCommandResult = await Link.WriteAsync(deleteCommand.Value, cancellationToken)
                     .OnSuccess(() => AdvancedReadInternal(deleteCommand.Value, ResponseId.DownloadItem, cancellationToken))
-                    .OnSuccess(response =>
-                    {
-                        new FileDeleteAckParser(response).GetValue();
-                    }).ConfigureAwait(false);
+                    .OnSuccess(response => new FileDeleteAckParser(response).GetValue()).ConfigureAwait(false);
                 
                 if (deleteCommandResult.IsFailure)
                 {
@@ -1853,6 +1920,10 @@ namespace UI.Core.Communication.ConnectionManagers
                 if (response.IsSuccess)
                 {
                     responses.Add(response.Value);
+                }
+                else
+                {
+                    return Result.Fail<List<AdvancedResponse>>(response.Error);
                 }
             }
             return Result.Ok(responses);

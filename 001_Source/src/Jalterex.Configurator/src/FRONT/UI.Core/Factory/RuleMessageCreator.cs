@@ -19,7 +19,7 @@ namespace UI.Core.Factory
                 var parameter = LanguageDictionary.Current.Translate(rulePropertyLocalizationKey, null, string.Empty);
 
                 var messageBody = rule?.ToolTipBody;
-                var messageHeader = rule?.ToolTipHeader.Replace("{name}", parameter ?? "");
+                var messageHeader = rule?.ToolTipHeader?.Replace("{name}", parameter ?? "");
 
                 return (messageBody, messageHeader);
             }

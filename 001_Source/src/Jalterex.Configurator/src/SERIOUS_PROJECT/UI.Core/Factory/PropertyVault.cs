@@ -188,6 +188,11 @@ namespace UI.Core.Factory
             _dependencies.Clear();
         }
 
+        private void AddDependency(int parameterId, Action<object> dependency)
+        {
+            _dependencies[parameterId] = _dependencies.TryGetValue(parameterId, out var existing) ? existing + dependency : dependency;
+        }
+
         private ObjectDynamicProperty HandleObjectDynamicPropertyGeneration(UiControl uiControl)
         {
             var property = PropertyObjectCreator.CreateObjectDynamicProperty(uiControl);
@@ -218,7 +223,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = (byte)(uiControl.Min.Equals(decimal.MinValue) ? 0 : uiControl.Min);
                     property.MinValue = calculatedMin > (byte)min2
@@ -228,7 +233,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = (byte)(uiControl.Max.Equals(decimal.MaxValue) ? byte.MaxValue : uiControl.Max);
                     property.MaxValue = calculatedMax < (byte)max2
@@ -248,7 +253,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = (short)(uiControl.Min.Equals(decimal.MinValue) ? short.MinValue : uiControl.Min);
                     property.MinValue = calculatedMin > (short)min2
@@ -258,7 +263,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = (short)(uiControl.Max.Equals(decimal.MaxValue) ? short.MaxValue : uiControl.Max);
                     property.MaxValue = calculatedMax < (short)max2
@@ -278,7 +283,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = (ushort)(uiControl.Min.Equals(decimal.MinValue) ? 0 : uiControl.Min);
                     property.MinValue = calculatedMin > (ushort)min2
@@ -288,7 +293,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = (ushort)(uiControl.Max.Equals(decimal.MaxValue) ? ushort.MaxValue : uiControl.Max);
                     property.MaxValue = calculatedMax < (ushort)max2
@@ -308,7 +313,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = uiControl.Min.Equals(decimal.MinValue) ? int.MinValue : (int)uiControl.Min;
                     property.MinValue = calculatedMin > (int)min2
@@ -318,7 +323,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = uiControl.Max.Equals(decimal.MaxValue) ? int.MaxValue : (int)uiControl.Max;
                     property.MaxValue = calculatedMax < (int)max2
@@ -338,7 +343,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = uiControl.Min.Equals(decimal.MinValue) ? uint.MinValue : (uint)uiControl.Min;
                     property.MinValue = calculatedMin > (uint)min2
@@ -349,7 +354,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = uiControl.Max.Equals(decimal.MaxValue) ? uint.MaxValue : (uint)uiControl.Max;
                     property.MaxValue = calculatedMax < (uint)max2
@@ -370,7 +375,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = uiControl.Min.Equals(decimal.MinValue) ? long.MinValue : (long)uiControl.Min;
                     property.MinValue = calculatedMin > (long)min2
@@ -380,7 +385,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = uiControl.Max.Equals(decimal.MaxValue) ? long.MaxValue : (long)uiControl.Max;
                     property.MaxValue = calculatedMax < (long)max2
@@ -400,7 +405,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = uiControl.Min.Equals(decimal.MinValue) ? ulong.MinValue : (ulong)uiControl.Min;
                     property.MinValue = calculatedMin > (ulong)min2
@@ -410,7 +415,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = uiControl.Max.Equals(decimal.MaxValue) ? ulong.MaxValue : (ulong)uiControl.Max;
                     property.MaxValue = calculatedMax < (ulong)max2
@@ -430,7 +435,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = uiControl.Min.Equals(decimal.MinValue) ? float.MinValue : (float)uiControl.Min;
                     property.MinValue = calculatedMin > (float)min2
@@ -440,7 +445,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = uiControl.Max.Equals(decimal.MaxValue) ? float.MaxValue : (float)uiControl.Max;
                     property.MaxValue = calculatedMax < (float)max2
@@ -460,7 +465,7 @@ namespace UI.Core.Factory
 
             if (uiControl.MinId != 0)
             {
-                _dependencies.Add(uiControl.MinId, min2 =>
+                AddDependency(uiControl.MinId, min2 =>
                 {
                     var calculatedMin = (double)uiControl.Min;
                     property.MinValue = calculatedMin > (double)min2
@@ -470,7 +475,7 @@ namespace UI.Core.Factory
             }
             if (uiControl.MaxId != 0)
             {
-                _dependencies.Add(uiControl.MaxId, max2 =>
+                AddDependency(uiControl.MaxId, max2 =>
                 {
                     var calculatedMax = (double)uiControl.Max;
                     property.MaxValue = calculatedMax < (double)max2
