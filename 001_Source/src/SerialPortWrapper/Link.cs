@@ -53,18 +53,7 @@ namespace SerialPortWrapper
                 return Result.Fail($"Unable to create port {target}: {ex.Message}", Log);
             }
 
-            bool opened;
-            try
-            {
-                opened = await port.OpenAsync(-1, cancellationToken).ConfigureAwait(false);
-            }
-            catch (Exception)
-            {
-                port.Dispose();
-                throw;
-            }
-
-            if (!opened)
+            if (!await port.OpenAsync(-1, cancellationToken).ConfigureAwait(false))
             {
                 port.Dispose();
                 return Result.Fail($"Unable to open port {target}", Log);

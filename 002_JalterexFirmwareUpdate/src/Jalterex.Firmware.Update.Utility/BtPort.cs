@@ -304,7 +304,7 @@ namespace Jalterex.FirmwareUpdater
 			private void OnCancelled()
 			{
 				_completion.TrySetResult(DiscoverDeviceResult.Cancelled);
-				_component?.Dispose();
+				_component.Dispose();
 			}
 
 			private void OnProgress(object sender, DiscoverDevicesEventArgs e)
