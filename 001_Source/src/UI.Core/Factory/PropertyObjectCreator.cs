@@ -17,52 +17,52 @@ namespace UI.Core.Factory
             return new ObjectDynamicProperty(uiControl.ParameterId, string.IsNullOrEmpty(uiControl.Default) ? null : uiControl.Default);
         }
 
-        public static StringDynamicProperty CreateteStringDynamicProperty(UiControl uiControl)
+        public static StringDynamicProperty CreateStringDynamicProperty(UiControl uiControl)
         {
             return new StringDynamicProperty(uiControl.ParameterId, uiControl.Default ?? string.Empty);
         }
 
-        public static ByteDynamicProperty CreateteByteDynamicProperty(UiControl uiControl)
+        public static ByteDynamicProperty CreateByteDynamicProperty(UiControl uiControl)
         {
             return new ByteDynamicProperty(uiControl.ParameterId, Default<byte>(uiControl), Limit(uiControl.Min, byte.MinValue), Limit(uiControl.Max, byte.MaxValue));
         }
 
-        public static Int16DynamicProperty CreateteInt16DynamicProperty(UiControl uiControl)
+        public static Int16DynamicProperty CreateInt16DynamicProperty(UiControl uiControl)
         {
             return new Int16DynamicProperty(uiControl.ParameterId, Default<short>(uiControl), Limit(uiControl.Min, short.MinValue), Limit(uiControl.Max, short.MaxValue));
         }
 
-        public static UInt16DynamicProperty CreateteUInt16DynamicProperty(UiControl uiControl)
+        public static UInt16DynamicProperty CreateUInt16DynamicProperty(UiControl uiControl)
         {
             return new UInt16DynamicProperty(uiControl.ParameterId, Default<ushort>(uiControl), Limit(uiControl.Min, ushort.MinValue), Limit(uiControl.Max, ushort.MaxValue));
         }
 
-        public static Int32DynamicProperty CreateteInt32DynamicProperty(UiControl uiControl)
+        public static Int32DynamicProperty CreateInt32DynamicProperty(UiControl uiControl)
         {
             return new Int32DynamicProperty(uiControl.ParameterId, Default<int>(uiControl), Limit(uiControl.Min, int.MinValue), Limit(uiControl.Max, int.MaxValue));
         }
 
-        public static UInt32DynamicProperty CreateteUInt32DynamicProperty(UiControl uiControl)
+        public static UInt32DynamicProperty CreateUInt32DynamicProperty(UiControl uiControl)
         {
             return new UInt32DynamicProperty(uiControl.ParameterId, Default<uint>(uiControl), Limit(uiControl.Min, uint.MinValue), Limit(uiControl.Max, uint.MaxValue));
         }
 
-        public static Int64DynamicProperty CreateteInt64DynamicProperty(UiControl uiControl)
+        public static Int64DynamicProperty CreateInt64DynamicProperty(UiControl uiControl)
         {
             return new Int64DynamicProperty(uiControl.ParameterId, Default<long>(uiControl), Limit(uiControl.Min, long.MinValue), Limit(uiControl.Max, long.MaxValue));
         }
 
-        public static UInt64DynamicProperty CreateteUInt64DynamicProperty(UiControl uiControl)
+        public static UInt64DynamicProperty CreateUInt64DynamicProperty(UiControl uiControl)
         {
             return new UInt64DynamicProperty(uiControl.ParameterId, Default<ulong>(uiControl), Limit(uiControl.Min, ulong.MinValue), Limit(uiControl.Max, ulong.MaxValue));
         }
 
-        public static FloatDynamicProperty CreateteFloatDynamicProperty(UiControl uiControl)
+        public static FloatDynamicProperty CreateFloatDynamicProperty(UiControl uiControl)
         {
             return new FloatDynamicProperty(uiControl.ParameterId, Default<float>(uiControl), Limit(uiControl.Min, float.MinValue), Limit(uiControl.Max, float.MaxValue));
         }
 
-        public static DoubleDynamicProperty CreateteDoubleynamicProperty(UiControl uiControl)
+        public static DoubleDynamicProperty CreateDoubleDynamicProperty(UiControl uiControl)
         {
             return new DoubleDynamicProperty(uiControl.ParameterId, Default<double>(uiControl), Limit(uiControl.Min, double.MinValue), Limit(uiControl.Max, double.MaxValue));
         }

@@ -205,7 +205,7 @@ namespace UI.Core.Factory
 
         private StringDynamicProperty HandleStringDynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteStringDynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateStringDynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
             var type = Controls.Generators.DetectControlType(uiControl);
             if (type != ControlType.Password)
@@ -218,7 +218,7 @@ namespace UI.Core.Factory
 
         private ByteDynamicProperty HandleByteDynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteByteDynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateByteDynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -248,7 +248,7 @@ namespace UI.Core.Factory
 
         private Int16DynamicProperty HandleInt16DynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteInt16DynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateInt16DynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -278,7 +278,7 @@ namespace UI.Core.Factory
 
         private UInt16DynamicProperty HandleUInt16DynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteUInt16DynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateUInt16DynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -308,7 +308,7 @@ namespace UI.Core.Factory
 
         private Int32DynamicProperty HandleInt32DynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteInt32DynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateInt32DynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -338,7 +338,7 @@ namespace UI.Core.Factory
 
         private UInt32DynamicProperty HandleUInt32DynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteUInt32DynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateUInt32DynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -370,7 +370,7 @@ namespace UI.Core.Factory
 
         private Int64DynamicProperty HandleInt64DynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteInt64DynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateInt64DynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -400,7 +400,7 @@ namespace UI.Core.Factory
 
         private UInt64DynamicProperty HandleUInt64DynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteUInt64DynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateUInt64DynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -430,7 +430,7 @@ namespace UI.Core.Factory
 
         private FloatDynamicProperty HandleFloatDynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteFloatDynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateFloatDynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
@@ -460,7 +460,7 @@ namespace UI.Core.Factory
 
         private DoubleDynamicProperty HandleDoubleDynamicPropertyGeneration(UiControl uiControl)
         {
-            var property = PropertyObjectCreator.CreateteDoubleynamicProperty(uiControl);
+            var property = PropertyObjectCreator.CreateDoubleDynamicProperty(uiControl);
             DynamicProperties.Add(uiControl.ParameterId, property);
 
             if (uiControl.MinId != 0)
