@@ -28,14 +28,14 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             int parameterIndex = 0;
 
-            ByteToValueConverterFactory.Converter uint32Converter = ByteToValueConverterFactory.Default.Get<int>();
+            ByteToValueConverterFactory.Converter int32Converter = ByteToValueConverterFactory.Default.Get<int>();
 
             byte additionalInfo = _advancedResponse.Payload[parameterIndex];
             parameterIndex += 1;
 
             byte[] idOfReceivedPacketParameterBytes = new byte[4];
             Buffer.BlockCopy(_advancedResponse.Payload, parameterIndex, idOfReceivedPacketParameterBytes, 0, 4);
-            int idOfReceivedPacket = (int)uint32Converter.Convert(idOfReceivedPacketParameterBytes);
+            int idOfReceivedPacket = (int)int32Converter.Convert(idOfReceivedPacketParameterBytes);
 
             return Result.Ok(new FileDataAckNackInfo(additionalInfo, idOfReceivedPacket));
         }

@@ -21,13 +21,13 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
                 return Result.Fail<byte>(GetErrorMessage("File delete response is either null or not valid"));
             }
 
-            ByteToValueConverterFactory.Converter uint16Converter = ByteToValueConverterFactory.Default.Get<Int16>();
+            ByteToValueConverterFactory.Converter int16Converter = ByteToValueConverterFactory.Default.Get<Int16>();
 
             int parameterIndex = 0;
 
             byte[] answerTypeParameterBytes = new byte[2];
             Buffer.BlockCopy(_advancedResponse.Payload, parameterIndex, answerTypeParameterBytes, 0, 2);
-            Int16 answerTypeParameterId = (Int16)uint16Converter.Convert(answerTypeParameterBytes);
+            Int16 answerTypeParameterId = (Int16)int16Converter.Convert(answerTypeParameterBytes);
 
             if (answerTypeParameterId != 0X0001)
             {
@@ -46,7 +46,7 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             byte[] returnCodeParameterBytes = new byte[2];
             Buffer.BlockCopy(_advancedResponse.Payload, parameterIndex, returnCodeParameterBytes, 0, 2);
-            Int16 returnCodeParameterId = (Int16)uint16Converter.Convert(returnCodeParameterBytes);
+            Int16 returnCodeParameterId = (Int16)int16Converter.Convert(returnCodeParameterBytes);
 
             if (returnCodeParameterId != 0X0002)
             {

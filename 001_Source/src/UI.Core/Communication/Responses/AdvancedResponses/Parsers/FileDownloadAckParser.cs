@@ -271,12 +271,12 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             int parameterIndex = 0;
 
-            ByteToValueConverterFactory.Converter uint16Converter = ByteToValueConverterFactory.Default.Get<Int16>();
+            ByteToValueConverterFactory.Converter int16Converter = ByteToValueConverterFactory.Default.Get<Int16>();
             ByteToValueConverterFactory.Converter stringConverter = ByteToValueConverterFactory.Default.Get<string>();
 
             byte[] answerTypeParameterBytes = new byte[2];
             Buffer.BlockCopy(_advancedResponse.Payload, parameterIndex, answerTypeParameterBytes, 0, 2);
-            Int16 answerTypeParameterId = (Int16)uint16Converter.Convert(answerTypeParameterBytes);
+            Int16 answerTypeParameterId = (Int16)int16Converter.Convert(answerTypeParameterBytes);
 
             if (answerTypeParameterId != 0x0001)
             {
@@ -295,7 +295,7 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             byte[] returnCodeParameterBytes = new byte[2];
             Buffer.BlockCopy(_advancedResponse.Payload, parameterIndex, returnCodeParameterBytes, 0, 2);
-            Int16 returnCodeParameterId = (Int16)uint16Converter.Convert(returnCodeParameterBytes);
+            Int16 returnCodeParameterId = (Int16)int16Converter.Convert(returnCodeParameterBytes);
 
             if (returnCodeParameterId != 0x0002)
             {
@@ -319,7 +319,7 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             byte[] fileNameParameterBytes = new byte[2];
             Buffer.BlockCopy(_advancedResponse.Payload, parameterIndex, fileNameParameterBytes, 0, 2);
-            Int16 fileNameParameterId = (Int16)uint16Converter.Convert(fileNameParameterBytes);
+            Int16 fileNameParameterId = (Int16)int16Converter.Convert(fileNameParameterBytes);
 
             if (fileNameParameterId != 0x0009)
             {

@@ -19,14 +19,14 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
                 return Result.Fail<DeviceFileInfo>("Invalid response");
             }
 
-            ByteToValueConverterFactory.Converter uint16Converter = ByteToValueConverterFactory.Default.Get<Int16>();
-            ByteToValueConverterFactory.Converter uint32Converter = ByteToValueConverterFactory.Default.Get<int>();
+            ByteToValueConverterFactory.Converter int16Converter = ByteToValueConverterFactory.Default.Get<Int16>();
+            ByteToValueConverterFactory.Converter int32Converter = ByteToValueConverterFactory.Default.Get<int>();
 
             int parameterIndex = 0;
 
             byte[] answerTypeParameterBytes = new byte[2];
             Buffer.BlockCopy(_response.Payload, parameterIndex, answerTypeParameterBytes, 0, 2);
-            Int16 answerTypeParameterId = (Int16)uint16Converter.Convert(answerTypeParameterBytes);
+            Int16 answerTypeParameterId = (Int16)int16Converter.Convert(answerTypeParameterBytes);
 
             if (answerTypeParameterId != 0X0001)
             {
@@ -45,7 +45,7 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             byte[] returnCodeParameterBytes = new byte[2];
             Buffer.BlockCopy(_response.Payload, parameterIndex, returnCodeParameterBytes, 0, 2);
-            Int16 returnCodeParameterId = (Int16)uint16Converter.Convert(returnCodeParameterBytes);
+            Int16 returnCodeParameterId = (Int16)int16Converter.Convert(returnCodeParameterBytes);
 
             if (returnCodeParameterId != 0X0002)
             {
@@ -64,7 +64,7 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             byte[] fileInfoResultParameterBytes = new byte[2];
             Buffer.BlockCopy(_response.Payload, parameterIndex, fileInfoResultParameterBytes, 0, 2);
-            Int16 fileInfoResultParameterId = (Int16)uint16Converter.Convert(fileInfoResultParameterBytes);
+            Int16 fileInfoResultParameterId = (Int16)int16Converter.Convert(fileInfoResultParameterBytes);
 
             if (fileInfoResultParameterId != 0X0007)
             {
@@ -73,15 +73,15 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             parameterIndex += 1 + 2;
 
-            byte[] fileInfoResultParameterBytes1 = new byte[4];
-            Buffer.BlockCopy(_response.Payload, parameterIndex, fileInfoResultParameterBytes1, 0, 4);
-            int fileInfoResultParameterValue = (int)uint32Converter.Convert(fileInfoResultParameterBytes1);
+            byte[] fileInfoResultParameterValueBytes = new byte[4];
+            Buffer.BlockCopy(_response.Payload, parameterIndex, fileInfoResultParameterValueBytes, 0, 4);
+            int fileInfoResultParameterValue = (int)int32Converter.Convert(fileInfoResultParameterValueBytes);
             
             parameterIndex += 4;
 
             byte[] crcParameterBytes = new byte[2];
             Buffer.BlockCopy(_response.Payload, parameterIndex, crcParameterBytes, 0, 2);
-            Int16 crcParameterId = (Int16)uint16Converter.Convert(crcParameterBytes);
+            Int16 crcParameterId = (Int16)int16Converter.Convert(crcParameterBytes);
 
             if (crcParameterId != 0X000C)
             {
@@ -90,9 +90,9 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
 
             parameterIndex += 1 + 2;
 
-            byte[] crcParameterBytes1 = new byte[4];
-            Buffer.BlockCopy(_response.Payload, parameterIndex, crcParameterBytes1, 0, 4);
-            int crcValue = (int)uint32Converter.Convert(crcParameterBytes1);
+            byte[] crcParameterValueBytes = new byte[4];
+            Buffer.BlockCopy(_response.Payload, parameterIndex, crcParameterValueBytes, 0, 4);
+            int crcValue = (int)int32Converter.Convert(crcParameterValueBytes);
             
             return Result.Ok(new DeviceFileInfo(crcValue, fileInfoResultParameterValue));
         }
