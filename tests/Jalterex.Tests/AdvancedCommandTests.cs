@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Jalterex.Tests
 {
-    /// <summary>Advanced (binary) command jobs C11–C15, C17, C20–C23 through ConnectionManager over Bluetooth to stubs/Device.</summary>
+    /// <summary>Advanced (binary) commands (records, status, sensors, actions, BLE, accelerometer, LV-CAN, locks, login list, protocol version) through ConnectionManager over Bluetooth to stubs/Device.</summary>
     public class AdvancedCommandTests
     {
         private static CancellationToken Token => new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
@@ -57,7 +57,7 @@ namespace Jalterex.Tests
         private static object Value(List<ResponseValue> values, ushort id) => values.Single(v => (ushort)v.Key == id).Value;
 
         [Fact]
-        public async Task C11_ReadRecordsWritesImeiAndRecords_DeletingOnlyWhenAllowed()
+        public async Task ReadRecordsWritesImeiAndRecords_DeletingOnlyWhenAllowed()
         {
             using (var session = await Session.Open())
             {
@@ -82,7 +82,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C12_StatusValuesComeFromTheDevicesState()
+        public async Task StatusValuesComeFromTheDevicesState()
         {
             using (var session = await Session.Open(StatusProtocolFeatures.ObdStatus | StatusProtocolFeatures.LvCanStatus))
             {
@@ -105,7 +105,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C13_SensorIdsAreTheDevicesLlsAndDallasIds()
+        public async Task SensorIdsAreTheDevicesLlsAndDallasIds()
         {
             using (var session = await Session.Open())
             {
@@ -118,7 +118,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C14_DeviceActionsChangeItsState()
+        public async Task DeviceActionsChangeItsState()
         {
             using (var session = await Session.Open())
             {
@@ -148,7 +148,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C15_BleDevicesAndTheirServices()
+        public async Task BleDevicesAndTheirServices()
         {
             using (var session = await Session.Open())
             {
@@ -165,7 +165,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C17_AccelerometerCaptureIsKeptAndUploaded()
+        public async Task AccelerometerCaptureIsKeptAndUploaded()
         {
             using (var session = await Session.Open())
             {
@@ -184,7 +184,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C20_LvCanProgramNumbersAfterTheAutoScan_OrNoCanBus()
+        public async Task LvCanProgramNumbersAfterTheAutoScan_OrNoCanBus()
         {
             using (var session = await Session.Open(StatusProtocolFeatures.LvCanStatus))
             {
@@ -198,7 +198,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C21_Tst100LockConnectStatusPasswordAndUnlock()
+        public async Task Tst100LockConnectStatusPasswordAndUnlock()
         {
             using (var session = await Session.Open(StatusProtocolFeatures.Tst100LockFunctionality))
             {
@@ -224,7 +224,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C22_LoginIdsAreTheDevicesList()
+        public async Task LoginIdsAreTheDevicesList()
         {
             using (var session = await Session.Open())
             {
@@ -235,7 +235,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C23_CommandsNeedTheProtocolVersionAndFeature()
+        public async Task CommandsNeedTheProtocolVersionAndFeature()
         {
             using (var session = await Session.Open())
             {

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace Jalterex.Tests
 {
-    /// <summary>The configurator jobs P1–P7; they share PropertyVault.Default, so they run one after another, each on a cleared vault.</summary>
+    /// <summary>The configurator (property vault, rules, rule messages, table data); the tests share PropertyVault.Default, so they run one after another, each on a cleared vault.</summary>
     [Collection("PropertyVault")]
     public class ConfiguratorTests
     {
@@ -37,7 +37,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void P1_GeneratesEveryParameterTypeAndBoundsByLinkedParameters()
+        public void GeneratesEveryParameterTypeAndBoundsByLinkedParameters()
         {
             var vault = Fresh();
             var types = new Dictionary<string, Type>
@@ -81,7 +81,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void P2_RuleSetsItsParameterWhenDependencyTakesItsValue()
+        public void RuleSetsItsParameterWhenDependencyTakesItsValue()
         {
             var vault = Fresh();
             var ruled = Add(vault, 30, "byte");
@@ -99,7 +99,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task P3_ValuesFromAndToTheDevice()
+        public async Task ValuesFromAndToTheDevice()
         {
             var vault = Fresh();
             var number = Add(vault, 40, "uint16", "1");
@@ -129,7 +129,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void P4_ImportsAFileAndDerivesDigitalOut2ModeFromIo5()
+        public void ImportsAFileAndDerivesDigitalOut2ModeFromIo5()
         {
             var vault = Fresh();
             Add(vault, 100, "byte");
@@ -147,7 +147,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void P5_CurrentValuesHoldTst100LockParametersOnlyWithThatFeature()
+        public void CurrentValuesHoldTst100LockParametersOnlyWithThatFeature()
         {
             var vault = Fresh();
             foreach (var id in Enumerable.Range(302, 4))
@@ -172,7 +172,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void P6_RuleMessageFillsTheParameterName()
+        public void RuleMessageFillsTheParameterName()
         {
             var previous = LanguageDictionary.Current;
             LanguageDictionary.Current = new LanguageDictionary(new Dictionary<string, object>
@@ -198,7 +198,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void P7_FillsColumnsAndRowsFromControls()
+        public void FillsColumnsAndRowsFromControls()
         {
             var columns = new List<TableControlColumn>
             {

@@ -12,13 +12,13 @@ using Xunit;
 
 namespace Jalterex.Tests
 {
-    /// <summary>C1–C4 through ConnectionManager over Bluetooth to stubs/Device.</summary>
+    /// <summary>Connect, device info, read and store configuration through ConnectionManager over Bluetooth to stubs/Device.</summary>
     public class ConnectionTests
     {
         private static CancellationToken Token => new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
 
         [Fact]
-        public async Task C1_ConnectLockAndDisconnect()
+        public async Task ConnectLockAndDisconnect()
         {
             using (var device = new StubDevice())
             {
@@ -43,7 +43,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C1_ConnectFailsForAMissingSerialPortAndAWrongAnswer()
+        public async Task ConnectFailsForAMissingSerialPortAndAWrongAnswer()
         {
             var serial = await ConnectionManager.CreateSerial().Connect("COM97", Token);
             Assert.True(serial.IsFailure);
@@ -70,7 +70,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C2_DeviceInfoWhenConnectedAndFromAPort()
+        public async Task DeviceInfoWhenConnectedAndFromAPort()
         {
             using (var device = new StubDevice())
             {
@@ -90,7 +90,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C3_C4_ReadStoreAndReadBackTheConfiguration()
+        public async Task ReadStoreAndReadBackTheConfiguration()
         {
             using (var device = new StubDevice())
             {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Jalterex.Tests
 {
-    /// <summary>File jobs C18 (dump listing, download, file info, delete) and C19 (certificates, upload) over Bluetooth to stubs/Device.</summary>
+    /// <summary>File management (dump listing, download, file info, delete, certificates, upload) over Bluetooth to stubs/Device.</summary>
     public class FileManagementTests
     {
         private static CancellationToken Token => new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
@@ -33,7 +33,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C18_ListsDumpDownloadsInfosAndDeletesFiles_MissingPathNotFound()
+        public async Task ListsDumpDownloadsInfosAndDeletesFiles_MissingPathNotFound()
         {
             using (var device = new StubDevice())
             {
@@ -92,7 +92,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C19_UploadsCertificatesAndFiles_ExistingFileRefused()
+        public async Task UploadsCertificatesAndFiles_ExistingFileRefused()
         {
             var directory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jalterex-files-" + Guid.NewGuid().ToString("N")));
             using (var device = new StubDevice())

@@ -12,7 +12,7 @@ namespace Jalterex.Tests
     public class FirmwareTests
     {
         [Fact]
-        public void F1_UpdateConfigurationReadsPackagesAndVersions()
+        public void UpdateConfigurationReadsPackagesAndVersions()
         {
             const string xml = "<Configuration><Package Path=\"a.xim\" ErrorId=\"4\" Min=\"1.2.3\" Max=\"2.0\" /><Package Path=\"b.xim\" Min=\"x\" /></Configuration>";
 
@@ -29,7 +29,7 @@ namespace Jalterex.Tests
         [Theory]
         [InlineData(64)]
         [InlineData(32)]
-        public void F2_XimMinificatorKeepsHeaderAndMinifiesOnlyTheImageSegment(int bits)
+        public void XimMinificatorKeepsHeaderAndMinifiesOnlyTheImageSegment(int bits)
         {
             var image = new ArraySegment<byte>(new byte[] { 0xEE, 0xEE, 1, 2, 3, 4, 5, 0xEE }, 2, 5);
             var frames = new List<ArraySegment<byte>> { image };

@@ -16,7 +16,7 @@ namespace Jalterex.Tests
     public class FirmwareUpdaterTests
     {
         [Fact]
-        public void U1_PortNamesAreTheSystemsSorted()
+        public void PortNamesAreTheSystemsSorted()
         {
             var names = PortFactory.Default.PortNames();
 
@@ -26,13 +26,13 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void U2_CreateRejectsANameThatIsNeitherComNorBluetooth()
+        public void CreateRejectsANameThatIsNeitherComNorBluetooth()
         {
             Assert.Throws<ArgumentException>(() => PortFactory.Default.Create("not-a-port"));
         }
 
         [Fact]
-        public async Task U2_MissingComPortFailsToOpen()
+        public async Task MissingComPortFailsToOpen()
         {
             using (var port = PortFactory.Default.Create("COM97"))
             {
@@ -42,7 +42,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task U2_BtPortOpensWritesReadsAndCloses()
+        public async Task BtPortOpensWritesReadsAndCloses()
         {
             using (var device = new StubDevice())
             using (var port = PortFactory.Default.Create(device.Address))
@@ -72,7 +72,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task U3_WaitsForRemovalAndArrival()
+        public async Task WaitsForRemovalAndArrival()
         {
             using (var device = new StubDevice())
             using (var port = PortFactory.Default.Create(device.Address))
@@ -95,7 +95,7 @@ namespace Jalterex.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public async Task U4_DeviceInfoReadsTypeVersionAndImei(bool tsm)
+        public async Task DeviceInfoReadsTypeVersionAndImei(bool tsm)
         {
             var state = tsm ? DeviceState.TsmDevice() : DeviceState.Plain();
             using (var device = new StubDevice(state))
@@ -113,7 +113,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task U4_DeviceInfoIsEmptyWhenTheDeviceDoesNotAnswer()
+        public async Task DeviceInfoIsEmptyWhenTheDeviceDoesNotAnswer()
         {
             using (var device = new StubDevice(DeviceState.Plain()))
             using (var port = PortFactory.Default.Create(device.Address, DeviceType.TSM))
@@ -125,7 +125,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public void U5_FlashOperationEventsRaiseTypedArgs()
+        public void FlashOperationEventsRaiseTypedArgs()
         {
             var events = new FlashOperationEvents();
             var seen = new List<object>();

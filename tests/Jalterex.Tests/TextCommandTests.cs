@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Jalterex.Tests
 {
-    /// <summary>Text-command jobs C5–C10 and C16 through ConnectionManager over Bluetooth to stubs/Device.</summary>
+    /// <summary>Text commands (reset, keyword, SIM PIN, reboot, UART boot mode, Bluetooth control, log capture) through ConnectionManager over Bluetooth to stubs/Device.</summary>
     public class TextCommandTests
     {
         private static CancellationToken Token => new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token;
@@ -54,7 +54,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C5_ResetToDefaultRestoresAndStoresTheDefaults()
+        public async Task ResetToDefaultRestoresAndStoresTheDefaults()
         {
             using (var s = await new Session().Connect())
             {
@@ -81,7 +81,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C6_KeywordSetEnterStatusChangeRemoveAndUnlock()
+        public async Task KeywordSetEnterStatusChangeRemoveAndUnlock()
         {
             using (var s = await new Session().Connect())
             {
@@ -120,7 +120,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C7_SimPinOperationsActOnTheActiveSim()
+        public async Task SimPinOperationsActOnTheActiveSim()
         {
             using (var s = await new Session().Connect())
             {
@@ -138,7 +138,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C8_RebootDropsTheLinkAndTheDeviceComesBack()
+        public async Task RebootDropsTheLinkAndTheDeviceComesBack()
         {
             using (var s = await new Session().Connect())
             {
@@ -151,7 +151,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C9_UartBootModeStatusComesFromTheDevice()
+        public async Task UartBootModeStatusComesFromTheDevice()
         {
             using (var s = await new Session().Connect())
             {
@@ -164,7 +164,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C10_BluetoothControlScansPairsAndClears()
+        public async Task BluetoothControlScansPairsAndClears()
         {
             using (var s = await new Session().Connect())
             {
@@ -193,7 +193,7 @@ namespace Jalterex.Tests
         }
 
         [Fact]
-        public async Task C16_CaptureLogHoldsTheDeviceLogLinesAndTurnsTheLogOff()
+        public async Task CaptureLogHoldsTheDeviceLogLinesAndTurnsTheLogOff()
         {
             using (var s = await new Session().Connect())
             {
