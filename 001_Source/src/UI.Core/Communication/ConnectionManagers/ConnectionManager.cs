@@ -897,13 +897,13 @@ namespace UI.Core.Communication.ConnectionManagers
 
         private Task<Result<AdvancedResponse>> AdvancedReadInternal(AdvancedCommand command, ResponseId expected, CancellationToken cancellationToken)
         {
-            return AdvancedReadInternal(command, new ResponseId[1] { expected }, cancellationToken);
+            return AdvancedReadInternal(command, new[] { expected }, cancellationToken);
         }
 
         private Task<Result<AdvancedResponse>> AdvancedReadInternal(AdvancedCommand command, ResponseId[] expected, CancellationToken cancellationToken)
         {
             int timeout = command.TimeoutOverride > 0 ? command.TimeoutOverride : Timeout;
-            string errorMessage = expected[0].ToString() == ResponseId.Ack.ToString("G") ? "Failed to read records." : "Failed to get " + string.Join(",", expected);
+            string errorMessage = expected[0] == ResponseId.Ack ? "Failed to read records." : "Failed to get " + string.Join(",", expected);
             return ResultTimeoutExtension.ExecuteWithTimeout(token => Link.ReadAsync(command.ProtocolId, command.RequestId, token), timeout, "Read timeout", cancellationToken)
                 .ToResult(errorMessage)
                 .OnSuccess(response => response.ToAdvancedResponse(expected))
@@ -1245,8 +1245,7 @@ namespace UI.Core.Communication.ConnectionManagers
                 if (result.IsFailure)
                     return result;
 
-                StartAccResponseParser accResponseParser = new StartAccResponseParser(result.Value);
-                return accResponseParser.GetValue();
+                return new StartAccResponseParser(result.Value).GetValue();
             }
             finally
             {
@@ -1296,8 +1295,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     }
                 }
 
-                AccResultParser accResultParser = new AccResultParser(responses);
-                return accResultParser.GetValue();
+                return new AccResultParser(responses).GetValue();
             }
             finally
             {
@@ -1340,8 +1338,7 @@ namespace UI.Core.Communication.ConnectionManagers
                     return Result.Fail<FileDumpStructure>(additionalResponses.Error);
                 }
 
-                var fileDumpStructure = new CaptureDumpParser(additionalResponses.Value).GetValue();
-                return fileDumpStructure;
+                return new CaptureDumpParser(additionalResponses.Value).GetValue();
             }
             finally
             {
@@ -1716,10 +1713,7 @@ namespace UI.Core.Communication.ConnectionManagers
         
         private async Task<Result<FileDataAckNackInfo>> SendPacketToDevice(int currentPacket, byte[] data, CancellationToken cancellationToken, bool expectingAck = false)
         {
-            byte[] currentPackageBytes;
-
-            
-            currentPackageBytes = BitConverter.GetBytes(currentPacket);
+            byte[] currentPackageBytes = BitConverter.GetBytes(currentPacket);
             byte[] packetData = new byte[currentPackageBytes.Length + data.Length];
             Buffer.BlockCopy(currentPackageBytes, 0, packetData, 0, currentPackageBytes.Length);
             Buffer.BlockCopy(data, 0, packetData, currentPackageBytes.Length, data.Length);

@@ -244,7 +244,7 @@ namespace UI.Core.Communication.Responses.AdvancedResponses.Parsers
                 index += 2;
             }
 
-            if (!(fileDumpStructure.FileNames.Count == numberOfFiles))
+            if (fileDumpStructure.FileNames.Count != numberOfFiles)
             {
                 return Result.Fail<FileDumpStructure>("Invalid response");
             }
