@@ -3,11 +3,6 @@ using System.Threading.Tasks;
 
 namespace Jalterex.FirmwareUpdater
 {
-    /// <summary>Marker of every operation run on a port (<see cref="IOperation{TResult}"/>).</summary>
-    public interface IOperation
-    {
-    }
-
     public abstract class Operation<TResult> : IOperation<TResult>
     {
         public abstract Task<TResult> TryExecute(IPort port, int timeout, CancellationToken cancellationToken);
