@@ -4,7 +4,7 @@
 // payload length (2), payload, CRC-16/ARC (2) over every byte after 0x02 up to the end of the payload. Numbers big-endian.
 // Every answer carries the protocol id and request id of its request (AdvancedRequest.Reply does that).
 //
-// Registering a handler for a command id (stable API, for FileStore.cs and the like):
+// Registering a handler for a command id (FileStore.cs does so for file management):
 //   - an instance method of DeviceState `void Name(AdvancedRequest request)` marked `[AdvancedCommand(0x0029)]`
 //     (collected once per DeviceState into AdvancedHandlers), or
 //   - `state.AdvancedHandlers[0x0029] = request => ...;` (a dictionary: command id -> handler; it replaces what is there).
